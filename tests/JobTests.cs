@@ -14,6 +14,9 @@ namespace Tests
 {
     public class JobTests
     {
+        // A ready.json whose signature no key made.
+        private const string UnsignedReady = "{\"payload\":\"e30=\",\"signature\":\"AAAA\"}";
+
         [Fact]
         public void LauncherStartsTheCurrentReleaseAndFallsBackToThePreviousOne()
         {
@@ -71,9 +74,14 @@ namespace Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Sandbox.WaitFor(() => window != null && window.IsHandleCreated, "the window");
-            var view = (WebView2)window.Invoke((Func<WebView2>)(() => window.Controls.OfType<WebView2>().Single()));
+            WebView2 view = null;
             TextBox page = null, input = null;
-            window.Invoke((Action)(() => { page = view.Controls.OfType<TextBox>().Single(t => t.Multiline); input = view.Controls.OfType<TextBox>().Single(t => !t.Multiline); }));
+            window.Invoke((Action)(() =>
+            {
+                view = window.Controls.OfType<WebView2>().Single();
+                page = view.Controls.OfType<TextBox>().Single(t => t.Multiline);
+                input = view.Controls.OfType<TextBox>().Single(t => !t.Multiline);
+            }));
             Func<string> shown = () => (string)window.Invoke((Func<string>)(() => page.Text));
             Func<string> source = () => (string)window.Invoke((Func<string>)(() => view.CoreWebView2.Source));
             Func<Color> colour = () => (Color)window.Invoke((Func<Color>)(() => window.BackColor));
@@ -117,7 +125,7 @@ namespace Tests
         public void HandOffRefusesAnUpdateThatDoesNotVerify()
         {
             Directory.CreateDirectory(Paths.Updates);
-            File.WriteAllText(Paths.Ready, "{\"payload\":\"e30=\",\"signature\":\"AAAA\"}");
+            File.WriteAllText(Paths.Ready, UnsignedReady);
             Assert.False(Updater.StartInstallAfterExit(Process.GetCurrentProcess().Id));
             Assert.False(File.Exists(Path.Combine(Paths.Updates, "UpdateAgent.exe")));
         }
@@ -131,8 +139,8 @@ namespace Tests
 
             File.WriteAllText(Path.Combine(root, "installation.id"), "Selnera.MoviesAndSeriesLibrary");
             File.WriteAllText(Path.Combine(root, "current.txt"), "4.4.0");
-            string updates = Directory.CreateDirectory(Path.Combine(data, "Selnera", "Movies and Series Library", "Updates")).FullName;
-            File.WriteAllText(Path.Combine(updates, "ready.json"), "{\"payload\":\"e30=\",\"signature\":\"AAAA\"}");
+            string updates = Directory.CreateDirectory(Path.Combine(Sandbox.DataFolder(data), "Updates")).FullName;
+            File.WriteAllText(Path.Combine(updates, "ready.json"), UnsignedReady);
             Assert.Equal(1, Sandbox.Run(Sandbox.Application, "--apply-update " + int.MaxValue + " \"" + root + "\"", data));
             Assert.Contains("Update install failed; previous version retained", Sandbox.Log(data));
         }

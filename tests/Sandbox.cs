@@ -23,9 +23,12 @@ namespace Tests
             return folder;
         }
 
+        // The application's data folder under a given XDG_DATA_HOME.
+        internal static string DataFolder(string dataHome) { return Path.Combine(dataHome, "Selnera", "Movies and Series Library"); }
+
         internal static string Log(string dataHome)
         {
-            string log = Path.Combine(dataHome, "Selnera", "Movies and Series Library", "application.log");
+            string log = Path.Combine(DataFolder(dataHome), "application.log");
             return File.Exists(log) ? File.ReadAllText(log) : "";
         }
 
