@@ -30,7 +30,7 @@ namespace WelveRen.Release
 
         internal LibraryWindow()
         {
-            Text = "Selnera’s Movies and Series Library";
+            Text = Paths.Name;
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             Width = 1280; Height = 860; MinimumSize = new System.Drawing.Size(800, 600);
             BackColor = System.Drawing.Color.FromArgb(14, 42, 73);
@@ -125,7 +125,7 @@ namespace WelveRen.Release
             // Set before the first navigation so SendState can post once the page has loaded.
             initialized = true;
             view.CoreWebView2.Navigate(ReleaseSettings.ApplicationOrigin + "/");
-            Paths.Log("Native window initialized; version=" + ReleaseSettings.Version + "; identity=Selnera.MoviesAndSeriesLibrary");
+            Paths.Log("Native window initialized; version=" + ReleaseSettings.Version + "; identity=" + Paths.Identity);
             timer.Start();
             await CheckUpdates();
         }

@@ -39,20 +39,20 @@ namespace WelveRen.Release
             }
             // An explicit AppUserModelID ties taskbar grouping and pins to this application
             // instead of the executable path.
-            int setIdentity = SetCurrentProcessExplicitAppUserModelID("Selnera.MoviesAndSeriesLibrary");
+            int setIdentity = SetCurrentProcessExplicitAppUserModelID(Paths.Identity);
             IntPtr identityPointer;
             int getIdentity = GetCurrentProcessExplicitAppUserModelID(out identityPointer);
             string identity = identityPointer == IntPtr.Zero ? "" : Marshal.PtrToStringUni(identityPointer);
             // The shell allocates the returned string with CoTaskMemAlloc, so it must be freed
             // here.
             if (identityPointer != IntPtr.Zero) Marshal.FreeCoTaskMem(identityPointer);
-            Paths.Log("AppUserModelID verified=" + (setIdentity == 0 && getIdentity == 0 && identity == "Selnera.MoviesAndSeriesLibrary"));
+            Paths.Log("AppUserModelID verified=" + (setIdentity == 0 && getIdentity == 0 && identity == Paths.Identity));
             bool first;
             // The named mutex in the Local namespace allows one copy per user session; it is held
             // until the window closes.
             using (new Mutex(true, "Local\\Selnera.MoviesAndSeriesLibrary.Application", out first))
             {
-                if (!first) { MessageBox.Show("The application is already open.", "Selnera’s Movies and Series Library"); return; }
+                if (!first) { MessageBox.Show("The application is already open.", Paths.Name); return; }
                 Application.Run(new LibraryWindow());
             }
         }

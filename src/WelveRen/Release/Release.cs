@@ -19,11 +19,11 @@ namespace WelveRen.Release
         internal const string Name = "Selnera’s Movies and Series Library";
         internal const string Identity = "Selnera.MoviesAndSeriesLibrary";
         internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
-        internal static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnera", "Movies and Series Library");
+        internal static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selnera", ReleaseSettings.DataFolder);
         internal static readonly string Profile = Path.Combine(Data, "WebView2");
         internal static readonly string Updates = Path.Combine(Data, "Updates");
         internal static string Ready { get { return Path.Combine(Updates, "ready.json"); } }
-        internal static readonly Version Current = new Version("4.4.0");
+        internal static readonly Version Current = new Version(ReleaseSettings.Version);
         internal static void Log(string value) { try { Directory.CreateDirectory(Data); File.AppendAllText(Path.Combine(Data, "application.log"), DateTime.UtcNow.ToString("o") + " " + value + Environment.NewLine); } catch { } }
     }
     internal sealed class Updater {
@@ -39,7 +39,7 @@ namespace WelveRen.Release
             if (json.Length > 32 * 1024) throw new InvalidDataException("Update manifest is too large.");
             var ser = new JavaScriptSerializer(); var e = ser.Deserialize<Envelope>(json);
             var payload = Convert.FromBase64String(e.payload); if (payload.Length > 16 * 1024) throw new InvalidDataException("Update payload is too large.");
-            using (var rsa = new RSACryptoServiceProvider()) { rsa.FromXmlString("<RSAKeyValue><Modulus>vmY/E/dOB4PwiD/mSLVd6gQZxj+Axx0dsApExG8Kts/1rEuNyz5+smm2J0FFvJZGEpC6ptYTE1WJt6b2hIQDl8ogWcsWf3Gwv6EXz4eJyGDgO5XjKeKu9sVSJaOVWZ8gs0i3GbMJXKqNegEw+4gZ5wv5P2sLRPe1VgPE83xrMwlmdlSCE5eArNSJGUxuRVcHD5IuVqbuMLwdjRiu6XwrbZi6OpTJjf1CeAu3OUwsSBN9VZmq1IH4rwm/9arO8Km2v/NqQeo/wH0rweneI6C1H/lgLeFUuVtqEQ9PwruOyZwjzKct70ZyXPDny+r0p/BjjVDH/SqSN+isweHruF/DkctIJ89F2x5CYmC61U81sQntzoCGc3xiQ6yHgWgYZmkjwYZboGhqlT7Mnuqiszn/QUqEyVHGjWYD+Pii4LHbhAKyIva+JFU0E+wm2ujXgdDi4EamnuHbz++LKs2ythY66bauiy6B0fF+cpQDpzgi8TZnZFGB/gfFJDdrwJ3ID3U9</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            using (var rsa = new RSACryptoServiceProvider()) { rsa.FromXmlString(ReleaseSettings.PublicKey);
                 // The signature is checked over the raw decoded payload bytes before any manifest
                 // field is parsed, so every later check runs only on signed content.
                 if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(e.signature))) throw new CryptographicException("Update signature is invalid.");
