@@ -37,24 +37,24 @@ namespace WelveRen.Release
             // Caps bound the work done on input from the network: 32 KB of envelope text and 16 KB
             // of decoded payload.
             if (json.Length > 32 * 1024) throw new InvalidDataException("Update manifest is too large.");
-            var ser = new JavaScriptSerializer(); var e = ser.Deserialize<Envelope>(json);
-            var payload = Convert.FromBase64String(e.payload); if (payload.Length > 16 * 1024) throw new InvalidDataException("Update payload is too large.");
+            var ser = new JavaScriptSerializer(); var envelope = ser.Deserialize<Envelope>(json);
+            var payload = Convert.FromBase64String(envelope.payload); if (payload.Length > 16 * 1024) throw new InvalidDataException("Update payload is too large.");
             using (var rsa = new RSACryptoServiceProvider()) { rsa.FromXmlString(ReleaseSettings.PublicKey);
                 // The signature is checked over the raw decoded payload bytes before any manifest
                 // field is parsed, so every later check runs only on signed content.
-                if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(e.signature))) throw new CryptographicException("Update signature is invalid.");
+                if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(envelope.signature))) throw new CryptographicException("Update signature is invalid.");
             }
-            var m = ser.Deserialize<Manifest>(Encoding.UTF8.GetString(payload));
-            Version v; if (!Version.TryParse(m.version, out v) || v.ToString(3) != m.version || v <= installedVersion) throw new InvalidDataException("Update is not newer than the installed version.");
-            if (m.applicationId != Paths.Identity || m.channel != "stable" || m.architecture != "x64" || m.minimumWindowsBuild > Environment.OSVersion.Version.Build) throw new InvalidDataException("Update is incompatible with this application or Windows version.");
+            var manifest = ser.Deserialize<Manifest>(Encoding.UTF8.GetString(payload));
+            Version v; if (!Version.TryParse(manifest.version, out v) || v.ToString(3) != manifest.version || v <= installedVersion) throw new InvalidDataException("Update is not newer than the installed version.");
+            if (manifest.applicationId != Paths.Identity || manifest.channel != "stable" || manifest.architecture != "x64" || manifest.minimumWindowsBuild > Environment.OSVersion.Version.Build) throw new InvalidDataException("Update is incompatible with this application or Windows version.");
             // The installer address must be https on exactly this authority, under /releases/,
             // with no query, fragment or user info; anything else is refused.
-            Uri installer; if (!Uri.TryCreate(m.installer, UriKind.Absolute, out installer) || installer.Scheme != Uri.UriSchemeHttps || installer.GetLeftPart(UriPartial.Authority) != "https://downloads.example" || installer.Query.Length != 0 || installer.Fragment.Length != 0 || installer.UserInfo.Length != 0 || !installer.AbsolutePath.StartsWith("/releases/")) throw new InvalidDataException("Update download address is not trusted.");
+            Uri installer; if (!Uri.TryCreate(manifest.installer, UriKind.Absolute, out installer) || installer.Scheme != Uri.UriSchemeHttps || installer.GetLeftPart(UriPartial.Authority) != "https://downloads.example" || installer.Query.Length != 0 || installer.Fragment.Length != 0 || installer.UserInfo.Length != 0 || !installer.AbsolutePath.StartsWith("/releases/")) throw new InvalidDataException("Update download address is not trusted.");
             // The size must lie between 1024 bytes and MaximumBytes (26214400 = 25 × 1024 × 1024,
             // 25 MB), and the hash must be exactly 64 hex characters, the length of a SHA-256
             // digest in hex.
-            if (m.bytes < 1024 || m.bytes > MaximumBytes || m.sha256 == null || m.sha256.Length != 64 || m.sha256.Any(c => !Uri.IsHexDigit(c))) throw new InvalidDataException("Update integrity fields are invalid.");
-            return m;
+            if (manifest.bytes < 1024 || manifest.bytes > MaximumBytes || manifest.sha256 == null || manifest.sha256.Length != 64 || manifest.sha256.Any(c => !Uri.IsHexDigit(c))) throw new InvalidDataException("Update integrity fields are invalid.");
+            return manifest;
         }
         internal static void VerifyInstaller(string path, Manifest manifest) {
             var info = new FileInfo(path); if (!info.Exists || info.Length != manifest.bytes) throw new InvalidDataException("Update download is incomplete.");
@@ -179,7 +179,7 @@ namespace WelveRen.Release
                 // ArgumentException means the process has already exited, so the wait is skipped.
                 try { using (var process = System.Diagnostics.Process.GetProcessById(pid)) if (!process.WaitForExit(60000)) return 4; } catch (ArgumentException) { }
                 Directory.CreateDirectory(Paths.Updates);
-                using (var global = new FileStream(Path.Combine(Paths.Updates, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+                using (var lockStream = new FileStream(Path.Combine(Paths.Updates, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
                     // The installed version is read from the root instead of the compiled
                     // constant, because the agent copy may be older or newer than what is on disk.
                     var current = new Version(File.ReadAllText(Path.Combine(root, "current.txt")).Trim());
