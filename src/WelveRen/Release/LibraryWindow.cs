@@ -51,7 +51,7 @@ namespace WelveRen.Release
             Controls.Add(view);
             Shown += Initialize;
             FormClosing += OnClosing;
-            // Six hours in milliseconds: 6 × 60 × 60 × 1000 = 21,600,000.
+            // Checks again every six hours.
             timer.Interval = 6 * 60 * 60 * 1000;
             timer.Tick += async delegate { await CheckUpdates(); };
         }
